@@ -221,9 +221,9 @@ internal sealed class PhysicalTable : IDisposable
 
         _walletCounter.SetValue(controller.WalletBalance);
         _betCounter.SetValue(controller.SelectedBet);
-        SetButtonState(_hitButton, controller.Phase == RoundPhase.WaitingToDeal || controller.Phase == RoundPhase.Settled || controller.Phase == RoundPhase.PlayerTurn);
+        SetButtonState(_hitButton, controller.Phase == RoundPhase.Betting || controller.Phase == RoundPhase.Settled || controller.Phase == RoundPhase.PlayerTurn);
         SetButtonState(_standButton, controller.Phase == RoundPhase.PlayerTurn);
-        var betEditable = controller.Phase == RoundPhase.WaitingToDeal || controller.Phase == RoundPhase.Settled;
+        var betEditable = controller.Phase == RoundPhase.Betting || controller.Phase == RoundPhase.Settled;
         SetButtonState(_betDownButton, betEditable);
         SetButtonState(_betUpButton, betEditable);
         RenderHandDisplay(controller);
@@ -235,7 +235,7 @@ internal sealed class PhysicalTable : IDisposable
     /// </summary>
     private static void HitOrDeal(BlackjackController controller)
     {
-        if (controller.Phase == RoundPhase.WaitingToDeal || controller.Phase == RoundPhase.Settled)
+        if (controller.Phase == RoundPhase.Betting || controller.Phase == RoundPhase.Settled)
         {
             controller.DealOrNewRound();
         }

@@ -1,0 +1,8 @@
+namespace WhiteKnuckleBlackjack;
+
+internal enum EconomyMode
+{
+    RunRoaches,
+    FacilityCredits,
+    PracticeChips
+}

@@ -1,0 +1,7 @@
+namespace WhiteKnuckleBlackjack.Rules
+{
+    public interface ICardSource
+    {
+        Card Draw();
+    }
+}

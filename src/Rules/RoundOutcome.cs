@@ -1,0 +1,11 @@
+namespace WhiteKnuckleBlackjack.Rules
+{
+    public enum RoundOutcome
+    {
+        None,
+        PlayerWin,
+        PlayerBlackjack,
+        DealerWin,
+        Push
+    }
+}

@@ -1,0 +1,10 @@
+namespace WhiteKnuckleBlackjack.Rules
+{
+    public enum RoundPhase
+    {
+        Betting,
+        PlayerTurn,
+        DealerTurn,
+        Settled
+    }
+}
