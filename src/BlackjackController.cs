@@ -190,7 +190,7 @@ internal sealed class BlackjackController : System.IDisposable
         var ceiling = System.Math.Max(floor, _config.MaximumBet.Value);
         var affordable = System.Math.Max(0, WalletBalance);
         // Example: a value of 150 with a maximum of 100 and a balance of 40 gives 40.
-        return System.Math.Max(0, System.Math.Min(System.Math.Min(value, ceiling), affordable));
+        return System.Math.Max(0, System.Math.Min(System.Math.Min(System.Math.Max(value, floor), ceiling), affordable));
     }
 
     private void RaiseChanged()

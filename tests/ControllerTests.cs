@@ -64,6 +64,17 @@ public class ControllerTests : Host
     }
 
     [Fact]
+    public void BetDownKeepsTheMinimumAndTheDealIsTaken()
+    {
+        Run(100);
+        var controller = Controller();
+        controller.DecreaseBet();
+        Assert.Equal(2, controller.SelectedBet);
+        controller.DealOrNewRound();
+        Assert.NotEqual(RoundPhase.Betting, controller.Phase);
+    }
+
+    [Fact]
     public void RunRoachesAndCreditsAreCapped()
     {
         Run(990, 9990);
