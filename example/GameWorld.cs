@@ -14,6 +14,7 @@ public sealed class GameWorld
     private const int FramesAfterCommand = 6;
     private readonly ENT_Player _player;
     private readonly CL_GameManager _manager;
+    private Transform _part;
 
     private GameWorld(ENT_Player player, CL_GameManager manager)
     {
@@ -49,7 +50,7 @@ public sealed class GameWorld
         body.transform.rotation = spawn.rotation;
         var eyes = new GameObject("Main Camera");
         eyes.transform.SetParent(body.transform, false);
-        eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        eyes.transform.localPosition = new Vector3(0f, 2f, 0f);
         eyes.AddComponent<Camera>();
         var player = body.AddComponent<ENT_Player>();
         body.SetActive(true);
@@ -86,6 +87,18 @@ public sealed class GameWorld
             case "roaches":
                 CL_GameManager.SetRoaches((int)Number(words[1]), false);
                 break;
+            case "click":
+                _part = Resources.FindObjectsOfTypeAll<Transform>().FirstOrDefault(item =>
+                    item.name == "WK_Blackjack_" + argument && item.parent != null && item.parent.name == "WK_Blackjack_Table");
+                if (_part == null) Console.WriteLine("No " + argument + " part here.");
+                else Engine.SetMouse(Camera.main.WorldToScreenPoint(Centre(_part)), true);
+                break;
+            case "drag":
+                Engine.SetMouse(Input.mousePosition + new Vector3(Number(words[1]), Number(words[2]), 0f), true);
+                break;
+            case "release":
+                Engine.SetMouse(Input.mousePosition, false);
+                break;
             case "scene":
                 Engine.LoadScene(argument);
                 break;
@@ -116,11 +129,29 @@ public sealed class GameWorld
                 card.GetComponentInChildren<TextMesh>().text + " (" + card.itemData.dataModules.OfType<Item_Data_Text>().First().text + ")");
             lines.Add("  cards: " + string.Join(", ", cards));
         }
+        if (_part != null)
+        {
+            var heading = _part.localRotation * Vector3.forward;
+            lines.Add($"  part: {_part.name} moved to {_part.localPosition}, turned {Math.Atan2(heading.x, heading.z) * 180.0 / Math.PI:0} degrees");
+        }
         if (Engine.Started.Count > 0)
             lines.Add("started: " + string.Join(", ", Engine.Started.GroupBy(item => item).Select(group => group.Count() > 1 ? $"{group.Key} x{group.Count()}" : group.Key)));
         Engine.Started.Clear();
         lines.AddRange(GUI.Drawn.Select(line => "panel: " + line));
         return lines;
+    }
+
+    /// <summary>The centre of a part's renderers' bounds.</summary>
+    public static Vector3 Centre(Transform part)
+    {
+        var renderers = part.GetComponentsInChildren<Renderer>();
+        var bounds = renderers[0].bounds;
+        foreach (var renderer in renderers)
+        {
+            bounds.Encapsulate(renderer.bounds.min);
+            bounds.Encapsulate(renderer.bounds.max);
+        }
+        return bounds.center;
     }
 
     private static string Text(Transform table, string readout) =>

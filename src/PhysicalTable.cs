@@ -30,9 +30,11 @@ internal sealed class PhysicalTable : IDisposable
     private TextMesh _dealerHandReadout;
     private TextMesh _dealerTotalReadout;
     private readonly bool _usesAuthoredRoomLocalTransform;
+    private Transform _editedPart;
+    private Vector3 _dragPoint;
 
     internal bool IsAlive => _root != null;
-    internal bool IsEditing => false;
+    internal bool IsEditing { get; private set; }
 
     /// <summary>
     /// True only for a table built by CreateAtLocal that is still parented directly under this
@@ -246,7 +248,76 @@ internal sealed class PhysicalTable : IDisposable
     }
 
 
-    internal void EditorTick() { }
+    /// <summary>
+    /// The layout-editor key toggles editing. While editing, a left click picks the nearest part
+    /// under the mouse (a direct child of the root, by its renderers' bounds), dragging moves it
+    /// along the level plane at the clicked height, Page Up/Down move it 1 cm up or down and Q/E
+    /// turn it 15 degrees about the vertical through the clicked point. Nothing is saved.
+    /// </summary>
+    internal void EditorTick()
+    {
+        if (_root == null)
+        {
+            return;
+        }
+        if (Input.GetKeyDown(Plugin.Settings.LayoutEditorKey.Value))
+        {
+            IsEditing = !IsEditing;
+            _editedPart = null;
+            _log.LogInfo(IsEditing ? "Blackjack layout editor on." : "Blackjack layout editor off.");
+        }
+        var camera = Camera.main;
+        if (!IsEditing || camera == null)
+        {
+            return;
+        }
+        var ray = camera.ScreenPointToRay(Input.mousePosition);
+        if (Input.GetMouseButtonDown(0))
+        {
+            _editedPart = PickPart(ray, out var distance);
+            _dragPoint = ray.GetPoint(distance);
+            _log.LogInfo("Blackjack layout editor picked " + (_editedPart == null ? "nothing" : _editedPart.name) + ".");
+        }
+        else if (Input.GetMouseButton(0) && _editedPart != null && Math.Abs(ray.direction.y) > 0.0001f)
+        {
+            var point = ray.GetPoint((_dragPoint.y - ray.origin.y) / ray.direction.y);
+            _editedPart.position += point - _dragPoint;
+            _dragPoint = point;
+        }
+        if (_editedPart == null)
+        {
+            return;
+        }
+        var lift = Input.GetKeyDown(KeyCode.PageUp) ? 0.01f : Input.GetKeyDown(KeyCode.PageDown) ? -0.01f : 0f;
+        var turn = Input.GetKeyDown(KeyCode.Q) ? -15f : Input.GetKeyDown(KeyCode.E) ? 15f : 0f;
+        if (lift != 0f)
+        {
+            _editedPart.localPosition += Vector3.up * lift;
+        }
+        if (turn != 0f)
+        {
+            _editedPart.RotateAround(_dragPoint, _root.transform.up, turn);
+        }
+    }
+
+    private Transform PickPart(Ray ray, out float nearest)
+    {
+        Transform picked = null;
+        nearest = 0f;
+        for (var i = 0; i < _root.transform.childCount; i++)
+        {
+            var part = _root.transform.GetChild(i);
+            foreach (var renderer in part.GetComponentsInChildren<Renderer>())
+            {
+                if (renderer.enabled && renderer.bounds.IntersectRay(ray, out var distance) && (picked == null || distance < nearest))
+                {
+                    picked = part;
+                    nearest = distance;
+                }
+            }
+        }
+        return picked;
+    }
 
     /// <summary>
     /// Offset x is to the right, z is forward and y is above the found ground. The table faces back
@@ -767,14 +838,18 @@ internal sealed class PhysicalTable : IDisposable
         GameObject template,
         Action action)
     {
-        CreateEmbeddedStaticMesh(name + "_ExactBlenderVisual", visualResourceName, _assets.FurnitureMaterial, addCollision: false);
+        // The visual and the pressable object are one part of the table, so the layout editor
+        // moves them together.
+        var part = new GameObject(name);
+        part.transform.SetParent(_root.transform, false);
+        CreateEmbeddedMesh(name + "_ExactBlenderVisual", part.transform, visualResourceName, _assets.FurnitureMaterial, addCollision: false);
 
         // The pressable object is invisible and separate from the visible mesh. It stays inactive
         // until CL_Button is fully configured, so the button's Awake runs on the finished
         // settings.
         var gameObject = new GameObject(name + "_InvisibleInteraction");
         gameObject.SetActive(false);
-        gameObject.transform.SetParent(_root.transform, false);
+        gameObject.transform.SetParent(part.transform, false);
         gameObject.transform.localPosition = colliderCenter;
         gameObject.transform.localRotation = Quaternion.identity;
         gameObject.transform.localScale = Vector3.one;
@@ -879,11 +954,15 @@ internal sealed class PhysicalTable : IDisposable
                 throw new InvalidOperationException("A blackjack counter requires exactly three saved wheels.");
             }
 
+            // The wheels and the logic are one part of the table for the layout editor.
+            var part = new GameObject(name);
+            part.transform.SetParent(_root.transform, false);
             var digits = new Transform[3];
             for (var i = 0; i < digits.Length; i++)
             {
-                var wheel = CreateEmbeddedStaticMesh(
+                var wheel = CreateEmbeddedMesh(
                     name + "_Wheel_" + i,
+                    part.transform,
                     resources[i],
                     _assets.CounterWheelMaterial,
                     addCollision: false);
@@ -899,7 +978,7 @@ internal sealed class PhysicalTable : IDisposable
             // Kept inactive while UT_RoachCounter and the ticker are wired, so both are configured
             // before they start.
             nativeHost.SetActive(false);
-            nativeHost.transform.SetParent(_root.transform, false);
+            nativeHost.transform.SetParent(part.transform, false);
             nativeHost.transform.localPosition = nativeLogicPosition;
             nativeHost.transform.localRotation = Quaternion.identity;
             nativeHost.transform.localScale = Vector3.one;

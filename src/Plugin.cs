@@ -331,8 +331,27 @@ public sealed class Plugin : BaseUnityPlugin
         if (Input.GetKeyDown(Settings.DoubleKey.Value)) _controller.DoubleDown();
     }
 
+    /// <summary>
+    /// A small panel while a table is alive, and the key hint for 15 s after a scene load or F6.
+    /// </summary>
     internal void DrawGui()
     {
+        var lines = new System.Collections.Generic.List<string>();
+        if (_controller != null && _table != null && _table.IsAlive)
+        {
+            lines.Add(_controller.StatusLine);
+            lines.Add("Dealer: " + _controller.DealerDisplay);
+            lines.Add("You: " + _controller.PlayerDisplay);
+            lines.Add($"Balance: {_controller.WalletBalance}   Bet: {_controller.SelectedBet}");
+        }
+        if (Settings.KeyboardFallback.Value && Time.unscaledTime < _showHintUntil)
+        {
+            lines.Add($"Keys: bet {Settings.IncreaseBetKey.Value}/{Settings.DecreaseBetKey.Value}, deal {Settings.DealKey.Value}, " +
+                      $"hit {Settings.HitKey.Value}, stand {Settings.StandKey.Value}, double {Settings.DoubleKey.Value}, " +
+                      $"place table {Settings.RespawnTableKey.Value}");
+        }
+        for (int i = 0; i < lines.Count; i++)
+            GUI.Label(new Rect(16f, 16f + i * 22f, 640f, 22f), lines[i]);
     }
 
     /// <summary>

@@ -21,10 +21,16 @@ public abstract class Host : IDisposable
 
     protected Host()
     {
+        Restart();
+        Console.SetOut(_log);
+    }
+
+    /// <summary>A new stand-in world with the plug-in's hooks removed and no saved settings.</summary>
+    protected static void Restart()
+    {
         Engine.Reset();
         new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
         if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
-        Console.SetOut(_log);
     }
 
     protected string Log => _log.ToString();
@@ -38,6 +44,22 @@ public abstract class Host : IDisposable
 
     protected static Transform Table =>
         Resources.FindObjectsOfTypeAll<Transform>().FirstOrDefault(item => item.name == "WK_Blackjack_Table");
+
+    /// <summary>The value a counter of the table shows: "Wallet" or "Bet".</summary>
+    protected static int Counter(string counter) => Table.GetComponentsInChildren<UT_RoachCounter>()
+        .First(item => item.name == "WK_Blackjack_" + counter + "Counter_NativeLogic").value;
+
+    protected static string Readout(string readout) => Table.GetComponentsInChildren<TextMesh>()
+        .First(text => text.name == "WK_Blackjack_" + readout + "Readout").text;
+
+    /// <summary>The round's message, the first line of the on-screen panel.</summary>
+    protected static string Status => GUI.Drawn.FirstOrDefault();
+
+    /// <summary>What a settled round with this message wins or loses on the stake.</summary>
+    protected static int Net(string status, int stake) =>
+        status == "Blackjack. Paid 3:2." ? (int)Math.Ceiling(stake * 1.5) :
+        status.Contains("You win") || status.Contains("You beat") ? stake :
+        status.Contains("Push") ? 0 : -stake;
 
     public void Dispose() { Console.SetOut(_console); }
 }

@@ -69,7 +69,6 @@ namespace UnityEngine
         private static bool IsNull(Object obj) => obj is null || obj.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object obj) => !IsNull(obj);
         public override bool Equals(object other) => other is Object obj ? this == obj : other is null && IsNull(this);
         public override int GetHashCode() => _id;
     }
@@ -98,7 +97,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy =>
             !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public SceneManagement.Scene scene =>
@@ -295,6 +293,14 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var turn = Quaternion.AngleAxis(angle, axis);
+            position = point + turn * (position - point);
+            rotation = turn * rotation;
+        }
 
         public Vector3 TransformPoint(Vector3 point)
         {

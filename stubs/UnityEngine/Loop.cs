@@ -42,6 +42,14 @@ namespace UnityEngine
                 else if (coroutine.Ready() && !Step(coroutine)) Coroutines.Remove(coroutine);
             }
             Input.keysDown.Clear();
+            Input.mouseWasHeld = Input.mouseHeld;
+        }
+
+        /// <summary>Moves the mouse to a screen point (pixels, origin bottom left), with the left button held or not.</summary>
+        public static void SetMouse(Vector3 position, bool leftButtonHeld)
+        {
+            Input.mousePosition = position;
+            Input.mouseHeld = leftButtonHeld;
         }
 
         /// <summary>Destroys every root object not kept by DontDestroyOnLoad, then raises sceneLoaded.</summary>
@@ -63,6 +71,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Time.unscaledTime = 0f;
             Input.keysDown.Clear();
+            Input.mouseHeld = Input.mouseWasHeld = false;
             SceneManagement.SceneManager.Reset();
         }
 
@@ -141,6 +150,11 @@ namespace UnityEngine
     public static class Input
     {
         internal static HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
+        internal static bool mouseHeld, mouseWasHeld;
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
+        public static Vector3 mousePosition { get; internal set; }
+        /// <summary>Only the left button (0) is stood in for.</summary>
+        public static bool GetMouseButton(int button) => button == 0 && mouseHeld;
+        public static bool GetMouseButtonDown(int button) => button == 0 && mouseHeld && !mouseWasHeld;
     }
 }

@@ -42,6 +42,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
+        /// <summary>The world bounds of the mesh on the same object.</summary>
+        public Bounds bounds => Physics.WorldBounds(transform, GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default);
         public Material sharedMaterial
         {
             get => sharedMaterials.FirstOrDefault();
@@ -68,8 +70,29 @@ namespace UnityEngine
         public bool richText { get; set; } = true;
     }
 
+    public struct Ray
+    {
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
+        public Vector3 GetPoint(float distance) => origin + direction * distance;
+    }
+
+    /// <summary>A 1920 x 1080 view with a 60 degree vertical field of view.</summary>
     public sealed class Camera : Behaviour
     {
+        private const float Width = 1920f, Height = 1080f;
+        private static readonly float Tangent = (float)System.Math.Tan(30.0 * System.Math.PI / 180.0);
+
+        public Ray ScreenPointToRay(Vector3 position) => new Ray(transform.position, transform.rotation * new Vector3(
+            (position.x / Width * 2f - 1f) * Tangent * Width / Height, (position.y / Height * 2f - 1f) * Tangent, 1f));
+
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            return new Vector3((local.x / local.z / (Tangent * Width / Height) + 1f) * Width / 2f, (local.y / local.z / Tangent + 1f) * Height / 2f, local.z);
+        }
+
         /// <summary>The first enabled camera on an active object.</summary>
         public static Camera main =>
             Object.Live.OfType<Camera>().FirstOrDefault(camera => camera.enabled && camera.gameObject.activeInHierarchy);

@@ -96,11 +96,18 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine
 {
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+
+    /// <summary>Draws nothing: it keeps the labels of the last frame's OnGUI, in order.</summary>
     public static class GUI
     {
         internal static readonly List<string> lines = new List<string>();
-        /// <summary>What was drawn in the last frame, one line a label.</summary>
         public static IReadOnlyList<string> Drawn => lines;
+        public static void Label(Rect position, string text) { lines.Add(text); }
     }
 }
 
