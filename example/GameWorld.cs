@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using WhiteKnuckleBlackjack;
 
@@ -13,14 +12,9 @@ public sealed class GameWorld
 {
     private const int FramesAfterCommand = 6;
     private readonly ENT_Player _player;
-    private readonly CL_GameManager _manager;
     private Transform _part;
 
-    private GameWorld(ENT_Player player, CL_GameManager manager)
-    {
-        _player = player;
-        _manager = manager;
-    }
+    private GameWorld(ENT_Player player) { _player = player; }
 
     /// <summary>
     /// Builds the game's props and run, lets the loader add the plug-in, wakes the first room, and
@@ -55,7 +49,7 @@ public sealed class GameWorld
         var player = body.AddComponent<ENT_Player>();
         body.SetActive(true);
 
-        var world = new GameWorld(player, manager);
+        var world = new GameWorld(player);
         world.Frames(FramesAfterCommand);
         return world;
     }

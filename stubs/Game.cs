@@ -38,16 +38,12 @@ public class M_Level : MonoBehaviour
     public bool safeArea;
     public Transform spawnPosition;
     public Transform levelEntrance;
-    public bool entered;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
-    {
-        if (string.IsNullOrEmpty(levelName)) levelName = name;
-    }
+    private void Awake() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnEnter() { entered = true; }
+    public void OnEnter() { }
 
     /// <summary>The bounds of the children's colliders, in the level's local space.</summary>
     public Bounds CalculateBounds()
