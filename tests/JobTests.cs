@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using WhiteKnuckleBlackjack;
 using Xunit;
 
 /// <summary>One test a job of shared/SCOPE.md, through the plug-in as the loader and the game start it.</summary>
@@ -15,7 +16,7 @@ public class JobTests : Host
         GameWorld.Start();
         Assert.Contains("Enabled = True", File.ReadAllText(ConfigPath));
         Assert.Equal(4, Regex.Matches(Log, @"Blackjack hook \w+\.\w+ installed=True").Count);
-        Assert.Contains("Safehouse Blackjack 0.5.1 loaded", Log);
+        Assert.Contains($"{Plugin.PluginName} {Plugin.PluginVersion} loaded", Log);
         Assert.Contains("Blackjack runtime update loop started.", Log);
         Engine.LoadScene("Next");
         Assert.NotNull(Resources.FindObjectsOfTypeAll<GameObject>().SingleOrDefault(item => item.name == "WK_Blackjack_RuntimeDriver"));
