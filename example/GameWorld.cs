@@ -117,8 +117,8 @@ public sealed class GameWorld
         else
         {
             lines.Add($"table: at {table.position} in {(table.parent == null ? "the scene" : table.parent.name)}");
-            lines.Add($"  screen: you {Text(table, "PlayerHand")} = {Text(table, "PlayerTotal")} | dealer {Text(table, "DealerHand")} = {Text(table, "DealerTotal")}");
-            lines.Add($"  counters: wallet {Counter(table, "Wallet")}, bet {Counter(table, "Bet")}");
+            lines.Add($"  screen: you {Readout(table, "PlayerHand")} = {Readout(table, "PlayerTotal")} | dealer {Readout(table, "DealerHand")} = {Readout(table, "DealerTotal")}");
+            lines.Add($"  counters: wallet {Counter(table, "Wallet"):000}, bet {Counter(table, "Bet"):000}");
             var cards = table.GetComponentsInChildren<Item_Object>().Select(card =>
                 card.GetComponentInChildren<TextMesh>().text + " (" + card.itemData.dataModules.OfType<Item_Data_Text>().First().text + ")");
             lines.Add("  cards: " + string.Join(", ", cards));
@@ -148,11 +148,13 @@ public sealed class GameWorld
         return bounds.center;
     }
 
-    private static string Text(Transform table, string readout) =>
+    /// <summary>The text of a readout of the table: "PlayerHand", "DealerTotal", …</summary>
+    public static string Readout(Transform table, string readout) =>
         table.GetComponentsInChildren<TextMesh>().First(text => text.name == "WK_Blackjack_" + readout + "Readout").text;
 
-    private static string Counter(Transform table, string counter) =>
-        table.GetComponentsInChildren<UT_RoachCounter>().First(item => item.name == "WK_Blackjack_" + counter + "Counter_NativeLogic").value.ToString("000");
+    /// <summary>The value a counter of the table shows: "Wallet" or "Bet".</summary>
+    public static int Counter(Transform table, string counter) =>
+        table.GetComponentsInChildren<UT_RoachCounter>().First(item => item.name == "WK_Blackjack_" + counter + "Counter_NativeLogic").value;
 
     /// <summary>
     /// A safe level, inactive until the caller wakes it, with a floor around the given point. A name

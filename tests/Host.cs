@@ -45,12 +45,9 @@ public abstract class Host : IDisposable
     protected static Transform Table =>
         Resources.FindObjectsOfTypeAll<Transform>().FirstOrDefault(item => item.name == "WK_Blackjack_Table");
 
-    /// <summary>The value a counter of the table shows: "Wallet" or "Bet".</summary>
-    protected static int Counter(string counter) => Table.GetComponentsInChildren<UT_RoachCounter>()
-        .First(item => item.name == "WK_Blackjack_" + counter + "Counter_NativeLogic").value;
+    protected static int Counter(string counter) => GameWorld.Counter(Table, counter);
 
-    protected static string Readout(string readout) => Table.GetComponentsInChildren<TextMesh>()
-        .First(text => text.name == "WK_Blackjack_" + readout + "Readout").text;
+    protected static string Readout(string readout) => GameWorld.Readout(Table, readout);
 
     /// <summary>The round's message, the first line of the on-screen panel.</summary>
     protected static string Status => GUI.Drawn.FirstOrDefault();
