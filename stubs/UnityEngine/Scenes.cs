@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's scenes, events, web requests and on-screen GUI
-// (UnityEngine.SceneManagement, UnityEngine.Events, UnityEngine.Networking, UnityEngine.GUI).
-// A web request reads a local file: URI. Unity itself is not on these machines.
+// (UnityEngine.SceneManagement, UnityEngine.Events, UnityEngine.Networking, UnityEngine.GUI), and
+// for TextMeshPro's font and text types (TMPro). A web request reads a local file: URI. Unity
+// itself is not on these machines.
 using System;
 using System.Collections.Generic;
 using System.IO;
