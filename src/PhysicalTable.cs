@@ -1409,6 +1409,7 @@ internal sealed class PhysicalTable : IDisposable
         {
             if (visual.GameObject != null)
             {
+                FreeCardMeshes(visual.GameObject);
                 UnityEngine.Object.Destroy(visual.GameObject);
             }
         }
@@ -1416,11 +1417,27 @@ internal sealed class PhysicalTable : IDisposable
         {
             if (visual.GameObject != null)
             {
+                FreeCardMeshes(visual.GameObject);
                 UnityEngine.Object.Destroy(visual.GameObject);
             }
         }
         _dealerCardVisuals.Clear();
         _playerCardVisuals.Clear();
+    }
+
+    /// <summary>
+    /// A dealt card's own mesh is destroyed and untracked with the card, so cleared rounds leave
+    /// no meshes behind.
+    /// </summary>
+    private void FreeCardMeshes(GameObject card)
+    {
+        foreach (var filter in card.GetComponentsInChildren<MeshFilter>(true))
+        {
+            if (_generatedMeshes.Remove(filter.sharedMesh))
+            {
+                UnityEngine.Object.Destroy(filter.sharedMesh);
+            }
+        }
     }
 
     /// <summary>

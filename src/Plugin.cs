@@ -597,11 +597,11 @@ internal sealed class BlackjackRuntimeDriver : MonoBehaviour
 
     private void Update()
     {
-        if (Plugin.Instance != null) Plugin.Instance.RuntimeUpdate();
+        if ((object)Plugin.Instance != null) Plugin.Instance.RuntimeUpdate();
     }
 
     private void OnGUI()
     {
-        if (Plugin.Instance != null) Plugin.Instance.DrawGui();
+        if ((object)Plugin.Instance != null) Plugin.Instance.DrawGui();
     }
 }

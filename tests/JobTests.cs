@@ -13,13 +13,16 @@ public class JobTests : Host
     [Fact]
     public void LoadingBindsTheSettingsHooksTheGameAndStartsTheRuntime()
     {
-        GameWorld.Start();
+        var world = GameWorld.Start();
         Assert.Contains("Enabled = True", File.ReadAllText(ConfigPath));
         Assert.Equal(4, Regex.Matches(Log, @"Blackjack hook \w+\.\w+ installed=True").Count);
         Assert.Contains($"{Plugin.PluginName} {Plugin.PluginVersion} loaded", Log);
         Assert.Contains("Blackjack runtime update loop started.", Log);
         Engine.LoadScene("Next");
         Assert.NotNull(Resources.FindObjectsOfTypeAll<GameObject>().SingleOrDefault(item => item.name == "WK_Blackjack_RuntimeDriver"));
+        Object.Destroy(Resources.FindObjectsOfTypeAll<Plugin>().Single());
+        world.Run("wait 0.5");
+        Assert.StartsWith("Keys:", Status);
     }
 
     [Fact]
