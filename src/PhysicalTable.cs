@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using UnityEngine;
 using WhiteKnuckleBlackjack.Assets;
@@ -354,7 +353,7 @@ internal sealed class PhysicalTable : IDisposable
         // above to 5.75 below. Triggers are ignored, and hits are accepted only where normal.y
         // exceeds 0.45, which is a slope of up to about 63°.
         var source = new Vector3(requested.x, requested.y + 0.25f, requested.z);
-        if (Physics.Raycast(source, Vector3.down, out var hit, 6f, -5, QueryTriggerInteraction.Ignore) && hit.normal.y > 0.45f)
+        if (Physics.Raycast(source, Vector3.down, out var hit, 6f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && hit.normal.y > 0.45f)
         {
             return hit.point.y;
         }

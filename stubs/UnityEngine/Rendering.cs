@@ -137,6 +137,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        /// <summary>Every layer but Ignore Raycast (layer 2).</summary>
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         /// <summary>The nearest hit on the world bounds of enabled, non-trigger colliders of active objects.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
