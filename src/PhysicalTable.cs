@@ -1182,7 +1182,7 @@ internal sealed class PhysicalTable : IDisposable
 
         var extraIndex = index - 2;
         var lane = extraIndex % 5;
-        var line = extraIndex / 5;
+        var row = extraIndex / 5;
         var slide = lane == 1 ? -0.04f
             : lane == 2 ? 0.04f
             : lane == 3 ? -0.02f
@@ -1191,7 +1191,7 @@ internal sealed class PhysicalTable : IDisposable
         var depth = lane == 1 || lane == 2 ? -0.02f
             : lane == 3 || lane == 4 ? -0.04f
             : 0f;
-        var depthSlide = depth - line * 0.06f;
+        var depthSlide = depth - row * 0.06f;
 
         var start = dealer
             ? new Vector3(0.00963999424f, 1.75863957f, -0.241034943f)
@@ -1302,8 +1302,8 @@ internal sealed class PhysicalTable : IDisposable
         {
             text.transform.SetParent(gameObject.transform, true);
         }
-        var visual2 = new CardVisual(value, gameObject, text, itemData, hidden);
-        visual2.UpdateLabel(hidden);
+        var cardVisual = new CardVisual(value, gameObject, text, itemData, hidden);
+        cardVisual.UpdateLabel(hidden);
         // The card starts at the dispenser-side point above the table and travels to its slot
         // after its stagger delay.
         gameObject.AddComponent<DealtCardMotion>().Configure(
@@ -1311,7 +1311,7 @@ internal sealed class PhysicalTable : IDisposable
             new Vector3(0.01461f, 1.9006397f, -0.5f),
             localPosition,
             delay);
-        return visual2;
+        return cardVisual;
     }
 
     /// <summary>

@@ -97,7 +97,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// Order matters because the first matching token wins. The first rotation is 180 degrees about
     /// Y.
     /// </summary>
-    private static readonly InterludePlacement[] FirstInterludePlacements =
+    private static readonly InterludePlacement[] InterludePlacements =
     {
         new InterludePlacement(
             "Campaign_Interlude_Silo_To_Pipeworks_01",
@@ -153,7 +153,7 @@ public sealed class Plugin : BaseUnityPlugin
         _nextSafeCheck = 0f;
         _showHintUntil = Time.unscaledTime + 15f;
         // An active authored interlude keeps its table if that table belongs to the same room.
-        if (TryGetActiveExactPlacement(out var preservedRoot, out var preservedPlacement))
+        if (TryGetActiveExactPlacement(out var preservedRoot, out _))
         {
             if (_table != null && _table.IsAlive && !_table.IsAuthoredRoomLocalFor(preservedRoot))
                 DestroyTable();
@@ -440,26 +440,26 @@ public sealed class Plugin : BaseUnityPlugin
     internal void LevelAwake(M_Level level)
     {
         if (level == null) return;
-        string hierarchy = level.name + " / " + level.levelName;
+        string identity = level.name + " / " + level.levelName;
         if (Settings.Enabled.Value && TryGetInterludePlacement(level.transform, out var placement) &&
             placement.HasAuthoredLocalTransform)
         {
-            bool amAlreadyOnCurrentRoom = _table != null && _table.IsAlive &&
-                                          _table.IsAuthoredRoomLocalFor(level.transform);
+            bool tableAlreadyInRoom = _table != null && _table.IsAlive &&
+                                      _table.IsAuthoredRoomLocalFor(level.transform);
             _activeInterludeRoot = level.transform;
             _activeInterludePlacement = placement;
             _interludePlacementReadyAt = 0f;
-            if (!amAlreadyOnCurrentRoom)
+            if (!tableAlreadyInRoom)
             {
                 SpawnTableAtLocal(level.transform, placement.LocalPosition, placement.LocalRotation,
                     placement.LevelToken + " exact Blender placement during M_Level.Awake");
             }
         }
         // The first room is recorded even when the mod is disabled.
-        if (hierarchy.IndexOf("M1_Intro_01", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (identity.IndexOf("M1_Intro_01", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             _firstRoom = level;
-            Log.LogInfo($"Found first playable room: {hierarchy}; spawn marker={(level.spawnPosition == null ? "missing" : level.spawnPosition.position.ToString())}");
+            Log.LogInfo($"Found first playable room: {identity}; spawn marker={(level.spawnPosition == null ? "missing" : level.spawnPosition.position.ToString())}");
         }
     }
 
@@ -572,7 +572,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         // Matches against both the path and the name. The first token in array order wins.
         string identity = AssetCatalog.HierarchyPath(levelRoot) + " / " + levelRoot.name;
-        foreach (var placement in FirstInterludePlacements)
+        foreach (var placement in InterludePlacements)
         {
             if (identity.IndexOf(placement.LevelToken, StringComparison.OrdinalIgnoreCase) >= 0)
             {

@@ -282,14 +282,13 @@ internal sealed class AssetCatalog
 
     private static ParticleSystem FindMachineParticleTemplate(params string[] preferredNames)
     {
-        var names = preferredNames.ToArray();
         return Resources.FindObjectsOfTypeAll<ParticleSystem>()
             .Where(system => system != null && !system.gameObject.name.StartsWith("WK_Blackjack", StringComparison.Ordinal))
             .Select(system => new { Item = system, Path = HierarchyPath(system.transform) })
-            .Where(pair => names.Any(name => pair.Item.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || pair.Path.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
+            .Where(pair => preferredNames.Any(name => pair.Item.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase) || pair.Path.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
             .OrderByDescending(pair =>
             {
-                var priority = Array.FindIndex(names, name => pair.Item.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                var priority = Array.FindIndex(preferredNames, name => pair.Item.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase));
                 // Earlier names rank higher: with Effect_Smoke, FX_Tramline_Smoke, Smoke the
                 // exact-name scores are 600, 550, 500; a path-only match starts at 0.
                 var score = priority < 0 ? 0 : 600 - priority * 50;
